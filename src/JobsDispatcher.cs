@@ -414,8 +414,8 @@ namespace PDFCompressorCSCL
 
         /// <summary>
         /// Makes one job per file matching the filter. With subfolders on, the folder structure is
-        /// kept by swapping the inFolder prefix for outFolder. The output name always gets the .pdf
-        /// extension.
+        /// kept by swapping the inFolder prefix (a wildcard's folder part) for outFolder. The output
+        /// name always gets the .pdf extension.
         /// </summary>
         private void AddFilesToList(ref List<Job> list, string inFolder, string outFolder, bool subfolders, int maxAttempts, int waitingTime, string profile, string filter, bool delInFile, bool skipLockedFile, bool isWildcard, string newFileName)
         {
@@ -438,7 +438,7 @@ namespace PDFCompressorCSCL
                     if (string.IsNullOrWhiteSpace(outFolder))
                         dst = Path.GetDirectoryName(src);
                     else if (subfolders)
-                        dst = Path.GetDirectoryName(src.Replace(inFolder, outFolder));
+                        dst = Path.GetDirectoryName(src.Replace(isWildcard ? Path.GetDirectoryName(inFolder) : inFolder, outFolder));
 
                     if (!File.Exists(Path.Combine(Path.GetDirectoryName(src), Path.GetFileName(src) + ".lock")))
                     {
