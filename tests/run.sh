@@ -7,9 +7,10 @@ cd "$(dirname "$0")/.."
 dotnet build PDFCompressorCSCL.slnx
 dotnet stubs/PdfCompressorService/bin/Debug/net10.0/PdfCompressorService.dll --Logging:LogLevel:Default=Warning --Logging:LogLevel:SoapCore=None &
 service=$!
-trap 'kill $service' EXIT
+home=$(mktemp -d)
+trap 'kill $service; rm -rf "$home"' EXIT
 for i in $(seq 1 60); do
     curl -sk -o /dev/null https://localhost:8007/ && break
     sleep 1
 done
-HOME=$(mktemp -d) dotnet test --no-build tests/PDFCompressorCSCL.Tests
+HOME=$home dotnet test --no-build tests/PDFCompressorCSCL.Tests

@@ -17,7 +17,7 @@ namespace PDFCompressorCSCL.Tests
     /// own config in a new AppDomain of this process, so a file this process holds open is locked
     /// for it too (Mono enforces file locks only within one process).
     /// </summary>
-    public class JobsTests
+    public class JobsTests : IDisposable
     {
         private const string RegistryPath = @"Software\PDFCompressorCSCL";
 
@@ -27,6 +27,11 @@ namespace PDFCompressorCSCL.Tests
         {
             Registry.CurrentUser.DeleteSubKeyTree(RegistryPath, false);
             Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
         }
 
         private static string Exec(string file, string arguments)
