@@ -73,7 +73,10 @@ internal class WSTService2 : IWSTService2
         public byte[] Result;
     }
 
-    public string GetServerVersion() => "PdfCompressorService stand-in 1.0 (" + RunGhostscript("--version").Trim() + ")";
+    // Read once: the client's connection probe may ask for it every 300 ms.
+    private static readonly string Version = "PdfCompressorService stand-in 1.0 (Ghostscript " + RunGhostscript("--version").Trim() + ")";
+
+    public string GetServerVersion() => Version;
 
     public EngineSettings[] GetSettingsCollection() =>
         Profiles.Select(p => new EngineSettings { Name = p.Key, Description = "Ghostscript -dPDFSETTINGS=" + p.Value }).ToArray();
