@@ -454,7 +454,7 @@ namespace PDFCompressorCSCL
                 try
                 {
                     // Delete Temporary Directory
-                    if (string.IsNullOrWhiteSpace(TempFile) && System.IO.File.Exists(TempFile))
+                    if (!string.IsNullOrWhiteSpace(TempFile) && System.IO.File.Exists(TempFile))
                     {
                         var dir = System.IO.Path.GetDirectoryName(TempFile);
 

@@ -145,8 +145,8 @@ namespace PDFCompressorCSCL
         }
 
         /// <summary>
-        /// CollectFiles blocks until every worker has ended. The connection probe starts only after
-        /// that.
+        /// The connection probe starts first, so it watches the service while the workers run.
+        /// CollectFiles then blocks until every worker has ended.
         /// </summary>
         internal void Start()
         {
@@ -157,14 +157,12 @@ namespace PDFCompressorCSCL
                     // Reading a value and giving a default value if it doesn't exist
                     ProcessId.Id = Convert.ToInt32(key.GetValue("LastJobID", 1));
             }
-            CollectFiles();
-
-
             var proc = new System.Threading.Thread(TestingConnection);
 
             proc.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
             proc.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
             proc.Start();
+            CollectFiles();
         }
 
         /// <summary>
@@ -282,12 +280,8 @@ namespace PDFCompressorCSCL
                                 continue;
                             if (line.Contains(";"))
                             {
-                                var words = line.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                                var words = line.Split(';');
                                 src = words[0];
-                                // A line such as "a.pdf;" loses its empty second part to
-                                // RemoveEmptyEntries, so words[1] throws. The catch below then
-                                // logs the whole list as invalid, and the rest of the lines are
-                                // not read.
                                 dst = words[1];
                                 ext = Path.GetExtension(src);
                                 AddJobs(ref tempListFiles, ext, src, dst, procSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
@@ -423,11 +417,12 @@ namespace PDFCompressorCSCL
             string[] files = null;
             try
             {
-                // An unreadable or missing folder gives no files and no log entry.
                 files = Directory.GetFiles(isWildcard ? Path.GetDirectoryName(inFolder) : inFolder, filter, subfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
             catch
             {
+                AddRecordToLog(1, "ERROR", "", inFolder, profile, Resources.FileNotExist, "", "");
+                ExitStatusCode = -1;
             }
 
             if (files != null)
@@ -500,8 +495,12 @@ namespace PDFCompressorCSCL
                 if (job.Status == Job.jobStatus.stopped || job.Status == Job.jobStatus.finished)
                 {
                     // -1 always wins. Otherwise the first nonzero code from a job (for example 1
-                    // for a skipped locked file) is kept.
-                    ExitStatusCode = job.ExitStatusCode == -1 ? -1 : (ExitStatusCode == 0 ? job.ExitStatusCode : ExitStatusCode);
+                    // for a skipped locked file) is kept: it is set only while the code is still 0,
+                    // in one step, so a -1 from another worker is not overwritten.
+                    if (job.ExitStatusCode == -1)
+                        ExitStatusCode = -1;
+                    else
+                        Interlocked.CompareExchange(ref ExitStatusCode, job.ExitStatusCode, 0);
                     AddError(job, job.Status == Job.jobStatus.stopped);
                     RemoveJob(job);
                 }

@@ -12,6 +12,7 @@ namespace PDFCompressorCSCL
     using PDFCompressorCSCL.Properties;
     using System.ServiceModel;
     using System.Windows.Forms;
+    using System.Text.RegularExpressions;
     /// <summary>
     /// Reading Id returns the current value and then increments it, so every read hands out a new
     /// number starting at 1 (1, 2, 3...). Two reads give two different values.
@@ -148,10 +149,10 @@ namespace PDFCompressorCSCL
             set
 
             {
-                string temp = value.Replace("/err=", string.Empty).Replace("[\"]", string.Empty).Replace("\"", string.Empty);
+                string temp = GetParameterValue(value.Replace("[\"]", string.Empty), "err", false);
                 if (!string.IsNullOrWhiteSpace(temp) && !temp.Contains(":") && !temp.Contains("/") && !temp.Contains("\\"))
                 {
-                    temp = CurrentDirectory() + "\\" + temp + ".PDF";
+                    temp = CurrentDirectory() + "\\" + temp;
                 }
                 _errorsFolder = temp;
             }
@@ -234,14 +235,14 @@ namespace PDFCompressorCSCL
         internal static bool Overwrite { get; set; }
         private void SetOverwrite(string str)
         {
-            Overwrite = str.Replace("/overwrite=", string.Empty).Replace("[\"]", string.Empty).Replace("[]", string.Empty).ToUpper().ToUpper() == "TRUE";
+            Overwrite = GetParameterValue(str, "overwrite", true).Replace("[]", string.Empty) == "TRUE";
         }
 
         internal int ExitStatusCode;
         bool _deleteInFile;
         private void SetDeleteInFile(string str)
         {
-            string param = str.Replace("/del=", string.Empty).Replace("[\"]", string.Empty).Replace("[]", string.Empty).ToUpper();
+            string param = GetParameterValue(str, "del", true).Replace("[]", string.Empty);
             _deleteInFile = (param.ToUpper() == "TRUE");
         }
 
@@ -271,12 +272,12 @@ namespace PDFCompressorCSCL
         }
 
         /// <summary>
-        /// Removes the exact "/name=" prefix and every double quote, then optionally uppercases.
-        /// The prefix match is case-sensitive. For example, "/dst=\"C:\\out\"" becomes "C:\\out".
+        /// Removes the "/name=" prefix in any casing, as Parser matches it, and every double quote,
+        /// then optionally uppercases. For example, "/DST=\"C:\\out\"" becomes "C:\\out".
         /// </summary>
         private static string GetParameterValue(string str, string parameter, bool valueToUpper)
         {
-            str = str.Replace("/" + parameter + "=", string.Empty).Replace("\"", string.Empty);
+            str = Regex.Replace(str, "/" + parameter + "=", string.Empty, RegexOptions.IgnoreCase).Replace("\"", string.Empty);
             str = valueToUpper ? str.ToUpper() : str;
             return str;
         }
@@ -453,7 +454,7 @@ namespace PDFCompressorCSCL
             }
 
             string outPutDirectory = Path.GetDirectoryName(LogFilePath);
-            if (!Directory.Exists(outPutDirectory))
+            if (!string.IsNullOrEmpty(outPutDirectory) && !Directory.Exists(outPutDirectory))
             {
                 Directory.CreateDirectory(outPutDirectory);
             }

@@ -31,6 +31,7 @@ namespace PDFCompressorCSCL.Tests
 
         public void Dispose()
         {
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Directory.Delete(_dir, true);
         }
 
@@ -104,6 +105,24 @@ namespace PDFCompressorCSCL.Tests
 
             Assert.Equal(-1, Run("/src=" + NewPdf("two.pdf"), LogSwitch));
             Assert.Contains("Could not connect to the service", Log);
+
+            // A second stand-in that stops while a folder is being processed.
+            File.Delete(Path.Combine(_dir, "run.log"));
+            Directory.CreateDirectory(Path.Combine(_dir, "many"));
+            for (var i = 0; i < 20; i++)
+                File.Copy(Path.Combine(_dir, "two.pdf"), Path.Combine(_dir, "many", i + ".pdf"));
+            var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/PdfCompressorService/bin/Debug/net10.0/PdfCompressorService.dll");
+            using (var service = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 8009 --Logging:LogLevel:Default=None") { UseShellExecute = false }))
+            {
+                for (var i = 0; i < 60 && Exec("curl", "-sk -o /dev/null -w %{http_code} https://localhost:8009/") != "401"; i++)
+                    Thread.Sleep(500);
+                SetRegistry("ServiceURL", "https://localhost:8009/PDFCompressorServiceCSSOAP");
+                SetRegistry("MaxThreads", 1);
+                Task.Delay(3000).ContinueWith(t => service.Kill());
+
+                Assert.Equal(-1, Run("/src=" + Path.Combine(_dir, "many"), LogSwitch));
+            }
+            Assert.Contains("Could not connect to the service", Log);
         }
 
         [Fact]
@@ -112,6 +131,9 @@ namespace PDFCompressorCSCL.Tests
             Assert.Equal(0, Run("/src=" + NewPdf("two.pdf"), "/dst=" + Path.Combine(_dir, "out"), "/config=ebook", LogSwitch));
             Assert.Equal(2, Pages(Path.Combine(_dir, "out", "two.pdf")));
             Assert.Contains(";ebook;", Log);
+
+            Assert.Equal(0, Run("/SRC=" + NewPdf("upper.pdf"), "/DST=" + Path.Combine(_dir, "out")));
+            Assert.Equal(2, Pages(Path.Combine(_dir, "out", "upper.pdf")));
         }
 
         [Theory]
@@ -190,7 +212,8 @@ namespace PDFCompressorCSCL.Tests
             var src = "/src=" + NewPdf("two.pdf");
 
             Run(src, LogSwitch);
-            Run(src, LogSwitch);
+            Environment.CurrentDirectory = _dir;
+            Run(src, "/log=run.log");
 
             var lines = File.ReadAllLines(Path.Combine(_dir, "run.log"));
             Assert.Equal(4, lines.Length);
@@ -221,6 +244,7 @@ namespace PDFCompressorCSCL.Tests
         [Theory]
         [InlineData(null, "The /src parameter is missing or invalid")]
         [InlineData("/src={0}/missing.pdf", "The file does not exist")]
+        [InlineData("/src={0}/missing", "The file does not exist")]
         [InlineData("/config=nosuchprofile", "Connection to the service failed")]
         public void FailuresEndWithMinusOneAndLogLine(string argument, string message)
         {
