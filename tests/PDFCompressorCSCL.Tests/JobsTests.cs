@@ -106,11 +106,13 @@ namespace PDFCompressorCSCL.Tests
             Assert.Equal(-1, Run("/src=" + NewPdf("two.pdf"), LogSwitch));
             Assert.Contains("Could not connect to the service", Log);
 
-            // A second stand-in that stops while a folder is being processed.
+            // A second stand-in that stops while a folder is being processed: halfway through
+            // polling for the second file's result.
             File.Delete(Path.Combine(_dir, "run.log"));
-            Directory.CreateDirectory(Path.Combine(_dir, "many"));
+            var many = Path.Combine(_dir, "many");
+            Directory.CreateDirectory(many);
             for (var i = 0; i < 20; i++)
-                File.Copy(Path.Combine(_dir, "two.pdf"), Path.Combine(_dir, "many", i + ".pdf"));
+                File.Copy(Path.Combine(_dir, "two.pdf"), Path.Combine(many, i + ".pdf"));
             var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/PdfCompressorService/bin/Debug/net10.0/PdfCompressorService.dll");
             using (var service = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 8009 --Logging:LogLevel:Default=None") { UseShellExecute = false }))
             {
@@ -118,9 +120,17 @@ namespace PDFCompressorCSCL.Tests
                     Thread.Sleep(500);
                 SetRegistry("ServiceURL", "https://localhost:8009/PDFCompressorServiceCSSOAP");
                 SetRegistry("MaxThreads", 1);
-                Task.Delay(3000).ContinueWith(t => service.Kill());
+                var stop = Task.Run(() =>
+                {
+                    for (var i = 0; i < 600 && Directory.GetFiles(many).Length == 20; i++)
+                        Thread.Sleep(50);
+                    Thread.Sleep(500);
+                    service.Kill();
+                });
 
-                Assert.Equal(-1, Run("/src=" + Path.Combine(_dir, "many"), LogSwitch));
+                var exitCode = Run("/src=" + many, LogSwitch);
+                stop.Wait();
+                Assert.Equal(-1, exitCode);
             }
             Assert.Contains("Could not connect to the service", Log);
         }
