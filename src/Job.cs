@@ -236,10 +236,10 @@ namespace PDFCompressorCSCL
         }
 
         /// <summary>
-        /// Despite the name, this runs on the calling thread. It swallows every failure and then
-        /// leaves JobGuId unset. That shows up later as status 0 from GetStatus.
+        /// Runs on the calling thread. It swallows every failure and then leaves JobGuId unset.
+        /// That shows up later as status 0 from GetStatus.
         /// </summary>
-        private void UploadJobAsync(object data)
+        private void UploadJob(object data)
         {
             IncrementUploadCounter();
             try
@@ -342,7 +342,7 @@ namespace PDFCompressorCSCL
                     GfiName = ""
                 };
 
-                UploadJobAsync(uploadData);
+                UploadJob(uploadData);
 
                 // A status of 0 means the call threw. This happens when the upload never set
                 // JobGuId.

@@ -128,7 +128,7 @@ namespace PDFCompressorCSCL
                     {
                         // A job gets its Id the first time it is handed out. It takes the shared
                         // ProcessId.Id, which is read from the registry in Start and saved back in
-                        // CollectFiles.
+                        // RunWorkers.
                         if (item.Id == 0)
                             item.Id = ProcessId.Id;
                         item.Working = true;
@@ -146,7 +146,7 @@ namespace PDFCompressorCSCL
 
         /// <summary>
         /// The connection probe starts first, so it watches the service while the workers run.
-        /// CollectFiles then blocks until every worker has ended.
+        /// RunWorkers then blocks until every worker has ended.
         /// </summary>
         internal void Start()
         {
@@ -162,7 +162,7 @@ namespace PDFCompressorCSCL
             proc.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
             proc.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
             proc.Start();
-            CollectFiles();
+            RunWorkers();
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace PDFCompressorCSCL
         /// Starts the workers and waits for all of them by polling IsAlive every 500 ms. After
         /// that, the last job id is saved to the registry.
         /// </summary>
-        private void CollectFiles()
+        private void RunWorkers()
         {
             var thread = new Thread[NumThreads];
 
