@@ -188,20 +188,20 @@ namespace PDFCompressorCSCL
         /// </summary>
         private string GetPathWithoutVariables(string path)
         {
-            var path2 = path.ToLower();
-            if (path2.Contains("{date}"))
+            var lowerPath = path.ToLower();
+            if (lowerPath.Contains("{date}"))
                 path = Regex.Replace(path, "{date}", DateTime.Now.ToString("yyyy.MM.dd"), RegexOptions.IgnoreCase);
 
-            if (path2.Contains("{time}"))
+            if (lowerPath.Contains("{time}"))
                 path = Regex.Replace(path, "{time}", DateTime.Now.ToString("HH.mm.ss.fff"), RegexOptions.IgnoreCase);
 
-            if (path2.Contains("{origname}"))
+            if (lowerPath.Contains("{origname}"))
                 path = Regex.Replace(path, "{origname}", System.IO.Path.GetFileNameWithoutExtension(InputFile), RegexOptions.IgnoreCase);
 
-            if (path2.Contains("{origext}"))
+            if (lowerPath.Contains("{origext}"))
                 path = Regex.Replace(path, "{origext}", System.IO.Path.GetExtension(InputFile).ToLower().TrimStart('.'), RegexOptions.IgnoreCase);
 
-            if (path2.Contains("{profile}"))
+            if (lowerPath.Contains("{profile}"))
                 path = Regex.Replace(path, "{profile}", Profile, RegexOptions.IgnoreCase);
 
             return path;
@@ -328,7 +328,7 @@ namespace PDFCompressorCSCL
                 var tempFile = !string.IsNullOrWhiteSpace(TempFile) ? TempFile : InputFile;
 
                 var maxPages = -1;
-                var filePath = System.IO.Path.GetFileName(tempFile);
+                var fileName = System.IO.Path.GetFileName(tempFile);
                 var ext = System.IO.Path.GetExtension(tempFile).ToLower().TrimStart('.');
 
                 UploadJobData uploadData = new UploadJobData
@@ -336,7 +336,7 @@ namespace PDFCompressorCSCL
                     Ext = ext,
                     SettingsName = Profile,
                     MaxPages = maxPages,
-                    Label = filePath,
+                    Label = fileName,
                     FilePath = tempFile,
                     Priority = 5,
                     GfiName = ""

@@ -157,11 +157,11 @@ namespace PDFCompressorCSCL
                     // Reading a value and giving a default value if it doesn't exist
                     ProcessId.Id = Convert.ToInt32(key.GetValue("LastJobID", 1));
             }
-            var proc = new System.Threading.Thread(TestingConnection);
+            var probe = new System.Threading.Thread(TestingConnection);
 
-            proc.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
-            proc.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
-            proc.Start();
+            probe.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            probe.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
+            probe.Start();
             RunWorkers();
         }
 
@@ -205,28 +205,28 @@ namespace PDFCompressorCSCL
         /// </summary>
         private void RunWorkers()
         {
-            var thread = new Thread[NumThreads];
+            var threads = new Thread[NumThreads];
 
             for (var i = 0; i < NumThreads; ++i)
             {
-                thread[i] = new Thread(ProcessJobs)
+                threads[i] = new Thread(ProcessJobs)
                 {
                     CurrentCulture = Thread.CurrentThread.CurrentCulture,
                     CurrentUICulture = Thread.CurrentThread.CurrentUICulture
                 };
-                thread[i].Start();
+                threads[i].Start();
             }
 
             while (true)
             {
-                var flag = true;
+                var allEnded = true;
                 for (var i = 0; i < NumThreads; ++i)
                 {
-                    if (!thread[i].IsAlive) continue;
-                    flag = false;
+                    if (!threads[i].IsAlive) continue;
+                    allEnded = false;
                     break;
                 }
-                if (flag)
+                if (allEnded)
                     break;
                 Thread.Sleep(500);
             }

@@ -149,12 +149,12 @@ namespace PDFCompressorCSCL
             set
 
             {
-                string temp = GetParameterValue(value.Replace("[\"]", string.Empty), "err", false);
-                if (!string.IsNullOrWhiteSpace(temp) && !temp.Contains(":") && !temp.Contains("/") && !temp.Contains("\\"))
+                string path = GetParameterValue(value.Replace("[\"]", string.Empty), "err", false);
+                if (!string.IsNullOrWhiteSpace(path) && !path.Contains(":") && !path.Contains("/") && !path.Contains("\\"))
                 {
-                    temp = CurrentDirectory() + "\\" + temp;
+                    path = CurrentDirectory() + "\\" + path;
                 }
-                _errorsFolder = temp;
+                _errorsFolder = path;
             }
         }
         private string _logFilePath;
@@ -164,10 +164,10 @@ namespace PDFCompressorCSCL
             set
             {
                 // A blank value is ignored, so the log path stays null unless /log supplies one.
-                string profile = GetParameterValue(value, "log", false);
-                if (!string.IsNullOrWhiteSpace(profile))
+                string path = GetParameterValue(value, "log", false);
+                if (!string.IsNullOrWhiteSpace(path))
                 {
-                    _logFilePath = profile;
+                    _logFilePath = path;
                 }
             }
         }
