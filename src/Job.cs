@@ -239,15 +239,12 @@ namespace PDFCompressorCSCL
         /// Runs on the calling thread. It swallows every failure and then leaves JobGuId unset.
         /// That shows up later as status 0 from GetStatus.
         /// </summary>
-        private void UploadJob(object data)
+        private void UploadJob(UploadJobData uploadData)
         {
             IncrementUploadCounter();
             try
             {
-                var uploadData = data as UploadJobData;
-
-                var filePath = uploadData.FilePath;
-                var jobResult = client.UploadJobEx8(uploadData.Ext.ToUpper(), uploadData.SettingsName, uploadData.GfiName, uploadData.MaxPages, uploadData.AdditionalOutput, uploadData.Label, uploadData.Priority, System.IO.File.ReadAllBytes(filePath));
+                var jobResult = client.UploadJobEx8(uploadData.Ext.ToUpper(), uploadData.SettingsName, uploadData.GfiName, uploadData.MaxPages, uploadData.AdditionalOutput, uploadData.Label, uploadData.Priority, System.IO.File.ReadAllBytes(uploadData.FilePath));
 
 
                 // A result with no pages is ignored, so it looks the same as a failed upload.
@@ -384,10 +381,7 @@ namespace PDFCompressorCSCL
                 }
                 if (statusCode == 4)
                 {
-                    var jobGuId = JobGuId;
-
-                    var isPdfPojectFile = false;
-                    var bytesData = client.DownloadResult(jobGuId, 0, isPdfPojectFile);
+                    var bytesData = client.DownloadResult(JobGuId, 0, false);
 
                     if (bytesData == null || bytesData.Length == 0)
                     {
@@ -533,7 +527,7 @@ namespace PDFCompressorCSCL
 
             }
 
-            System.IO.File.WriteAllBytes(outFile, @data);
+            System.IO.File.WriteAllBytes(outFile, data);
         }
 
         /// <summary>

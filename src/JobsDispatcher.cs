@@ -245,7 +245,6 @@ namespace PDFCompressorCSCL
         {
             var src = sourceFilePath;
             var dst = destinationFilePath;
-            var procSubfolders = processSubfolders;
             // Each job gets exactly one attempt and a 5-second retry delay.
             const int maxAttempts = 1;
             const int waitingTime = 5;
@@ -265,7 +264,7 @@ namespace PDFCompressorCSCL
             if (ext.ToUpper() == "" || ext.ToUpper() == ".PDF" || ext == ".*")
             {
                 // одиночный файл или группа с маской              
-                AddJobs(ref tempListFiles, ext, src, dst, procSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
+                AddJobs(ref tempListFiles, ext, src, dst, processSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
             }
             else if (ext.ToUpper() == ".TXT")
             {
@@ -284,12 +283,12 @@ namespace PDFCompressorCSCL
                                 src = words[0];
                                 dst = words[1];
                                 ext = Path.GetExtension(src);
-                                AddJobs(ref tempListFiles, ext, src, dst, procSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
+                                AddJobs(ref tempListFiles, ext, src, dst, processSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
                             }
                             else
                             {
                                 ext = Path.GetExtension(line);
-                                AddJobs(ref tempListFiles, ext, line, "", procSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
+                                AddJobs(ref tempListFiles, ext, line, "", processSubfolders, maxAttempts, waitingTime, profile, delInFile, skipLockedFile);
                             }
 
                         }

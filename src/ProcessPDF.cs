@@ -79,10 +79,9 @@ namespace PDFCompressorCSCL
             }
             set
             {
-                string temp = value;
                 // Both the lowercase and uppercase prefix forms are removed. The three-character
                 // sequence [\"] is removed before single quotes so no stray brackets remain.
-                _ZUGFeRDXML = temp.Replace("/zfxml=", string.Empty).Replace("/ZFXML=", string.Empty).Replace("[\"]", string.Empty).Replace("\"", string.Empty);
+                _ZUGFeRDXML = value.Replace("/zfxml=", string.Empty).Replace("/ZFXML=", string.Empty).Replace("[\"]", string.Empty).Replace("\"", string.Empty);
 
             }
         }
@@ -391,11 +390,6 @@ namespace PDFCompressorCSCL
                     // add profiles to list
                     foreach (var item in settings)
                     {
-                        string desc = item.Name;
-                        if (!string.IsNullOrEmpty(item.Description))
-                        {
-                            desc += "(" + item.Description + ")";
-                        }
                         engineSettings.Add(item);
                     }
 
@@ -505,7 +499,7 @@ namespace PDFCompressorCSCL
             {
                 for (int i = 0; i < parameters.Count; i++)
                 {
-                    string param = parameters[i].ToString();
+                    string param = parameters[i];
                     if (param.ToLower().Contains("/src="))
                     {
                         SourceFilePath = param;
