@@ -13,9 +13,9 @@ namespace PDFCompressorCSCL
     internal class Job
     {
         /// <summary>
-        /// The numeric values are not read in the code shown. Only stopped and finished make the
-        /// dispatcher drop the job. Error is always turned into finished, with exit code -1, before
-        /// DownloadFile returns.
+        /// The numeric values are not read. Only stopped and finished make the dispatcher drop the
+        /// job. Error is always turned into finished, with exit code -1, before DownloadFile
+        /// returns.
         /// </summary>
         internal enum jobStatus
         {

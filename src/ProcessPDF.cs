@@ -80,7 +80,7 @@ namespace PDFCompressorCSCL
             set
             {
                 // Both the lowercase and uppercase prefix forms are removed. The three-character
-                // sequence [\"] is removed before single quotes so no stray brackets remain.
+                // sequence [\"] is removed before double quotes so no stray brackets remain.
                 _ZUGFeRDXML = value.Replace("/zfxml=", string.Empty).Replace("/ZFXML=", string.Empty).Replace("[\"]", string.Empty).Replace("\"", string.Empty);
 
             }
